@@ -80,8 +80,12 @@ namespace appupdatercore.applicationworkers
                 _runWorkerCompleted += completed;
             }
 
-            // The DoWork handler is attached on each call, not in the constructor.
-            _backgroundWorker.DoWork += new DoWorkEventHandler(DoWorkWrapper);
+            // The DoWork handler is attached on the first call only, so a later run does not run
+            // DoWork twice.
+            if (!_hasBegun)
+            {
+                _backgroundWorker.DoWork += new DoWorkEventHandler(DoWorkWrapper);
+            }
             _backgroundWorker.RunWorkerAsync(argument);
             _hasBegun = true;
         }
@@ -197,7 +201,7 @@ namespace appupdatercore.applicationworkers
         /// </summary>
         void InternalCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            _result = e.Result as ApplicationWorkerResult;
+            _result = e.Error == null && !e.Cancelled ? e.Result as ApplicationWorkerResult : null;
 
             if (_runWorkerCompleted != null)
             {

@@ -64,9 +64,9 @@ namespace appupdatercore.applicationworkers
 
             // Write all the results to the console for the declarative side to parse.
             WriteDocToConsole(pass);
-            // e.Result is replaced here, so a failing stage's specific exit code is lost and reads
-            // only as UpdateNotFound.
-            e.Result = new ApplicationWorkerResult(pass ? PcdExitCode.Success : PcdExitCode.UpdateNotFound );
+            // A failing stage's specific exit code is kept; a failure that set none reads as
+            // UpdateNotFound.
+            e.Result = pass ? new ApplicationWorkerResult(PcdExitCode.Success) : (e.Result as ApplicationWorkerResult ?? new ApplicationWorkerResult(PcdExitCode.UpdateNotFound));
         }
 
         /// <summary>
@@ -261,6 +261,7 @@ namespace appupdatercore.applicationworkers
                                         {
                                             AppendErrorNode(rulesNode, "Execution error");
                                         }
+                                        e.Result = ruleResult;
                                         success = false;
                                     }
                                 }

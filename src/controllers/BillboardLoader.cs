@@ -54,6 +54,14 @@ namespace appupdatercore.controllers
             _backgroundWorker.RunWorkerAsync();
         }
 
+        public bool IsWorkingAsync
+        {
+            get
+            {
+                return _backgroundWorker.IsBusy;
+            }
+        }
+
         public void CancelAsync()
         {
             if (_backgroundWorker.IsBusy)

@@ -1,0 +1,4 @@
+namespace appupdatercore.models
+{
+    public delegate void DownloadStatusEventHandler(DownloadStatusInfo info);
+}
