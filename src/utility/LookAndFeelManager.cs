@@ -83,7 +83,7 @@ namespace appupdatercore.utility // do not remove/change the namespace
         /// </summary>
         public static Font CreateFont(FontFamily fontFamily, string style)
         {
-            return CreateFont(fontFamily, style, 0, FontStyle.Regular);
+            return CreateFont(fontFamily, style, 0, null);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace appupdatercore.utility // do not remove/change the namespace
         /// </summary>
         public static Font CreateFont(FontFamily fontFamily, string style, float sizeAdjust)
         {
-            return CreateFont(fontFamily, style, sizeAdjust, FontStyle.Regular);
+            return CreateFont(fontFamily, style, sizeAdjust, null);
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace appupdatercore.utility // do not remove/change the namespace
             // Named colours are tried first. Failing that, the first six characters are read as
             // hex RGB with full alpha, so "FF8000xyz" gives orange. A null or short string ends in
             // black.
-            Color ret = Color.FromName(AutoCorrectSettingValue(value));
+            Color ret = Color.FromName(AutoCorrectSettingValue(value) ?? "");
             if (ret.IsKnownColor)
             {
                 return ret;
