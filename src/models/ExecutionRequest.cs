@@ -6,8 +6,8 @@ using appupdatercommon.utilities;
 namespace appupdatercore.models
 {
     /// <summary>
-    /// What this run was asked to do, filled from the command line: the flags by their options and,
-    /// in an update run, the builds by -bid=ID[,ID...].
+    /// What this run was asked to do, filled from the command line: the flags by their options and
+    /// the builds by -bid=ID[,ID...] (-validate replaces them with the master record's).
     /// </summary>
     public class ExecutionRequest
     {
@@ -26,7 +26,7 @@ namespace appupdatercore.models
             RequirePatchCertificateCheck = commandLine.HasGivenOption("requirepatchcertificatecheck");
 
             CommandLineOption bid = commandLine.GetGivenOptionFromString("bid");
-            if (bid != null && !commandLine.HasGivenOption("validate"))
+            if (bid != null)
             {
                 foreach (string id in bid.Argument.Split(','))
                 {
