@@ -178,18 +178,7 @@ namespace appupdatercore.controllers
         /// </summary>
         public static string DownloadText(string url)
         {
-            try
-            {
-                using (System.Net.WebClient client = Instance.DownloadUtility.CreateWebClient())
-                {
-                    return client.DownloadString(url);
-                }
-            }
-            catch (Exception e)
-            {
-                Logger.Instance.Error("DownloadText failed on " + url + ": " + e.Message);
-                return null;
-            }
+            return Download(url, "DownloadText", client => client.DownloadString(url));
         }
 
         /// <summary>
@@ -197,16 +186,21 @@ namespace appupdatercore.controllers
         /// </summary>
         public static byte[] DownloadZipfile(string url)
         {
+            return Download(url, "DownloadZipfile", client => client.DownloadData(url));
+        }
+
+        private static T Download<T>(string url, string caller, Func<System.Net.WebClient, T> download) where T : class
+        {
             try
             {
                 using (System.Net.WebClient client = Instance.DownloadUtility.CreateWebClient())
                 {
-                    return client.DownloadData(url);
+                    return download(client);
                 }
             }
             catch (Exception e)
             {
-                Logger.Instance.Error("DownloadZipfile failed on " + url + ": " + e.Message);
+                Logger.Instance.Error(caller + " failed on " + url + ": " + e.Message);
                 return null;
             }
         }
