@@ -31,6 +31,7 @@ namespace appupdater.tests
             Assert.Equal(14, font.Size);
             Assert.Equal(FontStyle.Bold | FontStyle.Italic, font.Style);
             Assert.Equal(10, LookAndFeelManager.CreateFont(family, "").Size);
+            Assert.Equal(10, LookAndFeelManager.CreateFont(family, "12pt").Size);
             Assert.Equal(FontStyle.Underline, LookAndFeelManager.CreateFont(family, "9 Bold", 0, FontStyle.Underline).Style);
 
             Assert.Equal(Color.Red, LookAndFeelManager.ColorFromString("Red"));

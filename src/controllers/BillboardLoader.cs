@@ -80,6 +80,11 @@ namespace appupdatercore.controllers
 
             foreach (BuildIdentifier build in ApplicationController.Instance.ExecutionRequest.Builds)
             {
+                if (((BackgroundWorker)sender).CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
                 if (build.SelectedForInstall && build.HasUpdateRecord && !string.IsNullOrEmpty(build.UpdateRecord.BillboardsUrl))
                 {
                     string billboardMasterXml = ApplicationController.DownloadText(build.UpdateRecord.BillboardsUrl);
@@ -101,6 +106,11 @@ namespace appupdatercore.controllers
                     XmlNodeList nodes = xml.SelectNodes("/Billboard_Master/billboards/Billboard_Info", ns);
                     foreach (XmlNode node in nodes)
                     {
+                        if (((BackgroundWorker)sender).CancellationPending)
+                        {
+                            e.Cancel = true;
+                            return;
+                        }
                         Billboard billboard = Billboard.CreateFromXml(build, node, ns);
                         // Only billboards in the current UI language are downloaded.
                         if (billboard.Language != lang)

@@ -403,6 +403,7 @@ namespace appupdatercore.managers
                         else
                         {
                             Logger.Instance.Error("Patch detected as zip, but failed to unzip: " + file.FullName);
+                            return false;
                         }
                     }
 
@@ -540,6 +541,10 @@ namespace appupdatercore.managers
                     if (zipStream != null)
                     {
                         zipStream.Dispose();
+                    }
+                    if (process != null)
+                    {
+                        process.Dispose();
                     }
                 }
             }

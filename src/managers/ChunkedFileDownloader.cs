@@ -213,7 +213,7 @@ namespace appupdatercore.managers
                         {
                             // do we have enough threads?
                             // if we've got the max number of threads, wait for one to finish before we start another
-                            if (doingWork.Count > MAX_CONCURRENT_DOWNLOADS)
+                            if (doingWork.Count >= MAX_CONCURRENT_DOWNLOADS)
                             {
                                 // The returned index matches the position in doingWork, because
                                 // the handle array is built in the same order. That is why it can
@@ -243,6 +243,11 @@ namespace appupdatercore.managers
                         // That signal is kept until a wait consumes it, so WaitAll still returns
                         // for them.
                         WaitHandle.WaitAll(waitHandleArray);
+                    }
+                    // Every worker has set its event by now, so the events can be released.
+                    foreach (ChunkObject chunk in _allChunks)
+                    {
+                        chunk.Event.Close();
                     }
 
                     // make sure we got everything

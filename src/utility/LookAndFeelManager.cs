@@ -43,15 +43,16 @@ namespace appupdatercore.utility // do not remove/change the namespace
             string[] splitLookup = fonts.ToLowerInvariant().Split(",".ToCharArray());
 
             // open the font collection down here because we won't need it unless we keep going to easily return
-            InstalledFontCollection installedFonts = new InstalledFontCollection();
-
-            // do the searching
-            foreach (string value in splitLookup)
+            using (InstalledFontCollection installedFonts = new InstalledFontCollection())
             {
-                FontFamily family = FindFontFamily(value, installedFonts);
-                if (family != null)
+                // do the searching
+                foreach (string value in splitLookup)
                 {
-                    return family;
+                    FontFamily family = FindFontFamily(value, installedFonts);
+                    if (family != null)
+                    {
+                        return family;
+                    }
                 }
             }
 
@@ -139,8 +140,12 @@ namespace appupdatercore.utility // do not remove/change the namespace
 
                 if(Char.IsDigit(tempItem[0]))
                 {
-                    // it's the font size
-                    float.TryParse(tempItem, out size);
+                    // it's the font size; one that doesn't parse keeps the default
+                    float parsed;
+                    if (float.TryParse(tempItem, out parsed))
+                    {
+                        size = parsed;
+                    }
                 }
                 else
                 {
