@@ -77,8 +77,7 @@ namespace appupdatercore.applicationworkers
             root.Attributes.Append(doc.CreateAttribute("result")).Value = success ? "PASS" : "FAIL";
 
             StringBuilder sb = new StringBuilder();
-            XmlWriterSettings settings;
-            settings = new XmlWriterSettings()
+            XmlWriterSettings settings = new XmlWriterSettings()
             {
                 IndentChars = " ",
                 Indent = true,
@@ -210,19 +209,19 @@ namespace appupdatercore.applicationworkers
                     {
                         rulesUrls.Add(record.RulesUrl);
 
-                        XmlNode ruleNode = root.AppendChild(doc.CreateElement("rules"));
-                        ruleNode.Attributes.Append(doc.CreateAttribute("url")).Value = record.RulesUrl;
+                        XmlNode rulesNode = root.AppendChild(doc.CreateElement("rules"));
+                        rulesNode.Attributes.Append(doc.CreateAttribute("url")).Value = record.RulesUrl;
 
                         ApplicationWorkerResult result = RuleManager.LoadRules(build, record);
                         if (result != null)
                         {
                             if (result.ExitCode == PcdExitCode.EmptyRuleMasterRecord)
                             {
-                                AppendErrorNode(ruleNode, "Empty rule master record");
+                                AppendErrorNode(rulesNode, "Empty rule master record");
                             }
                             else if (result.ExitCode == PcdExitCode.InvalidRuleMasterRecordSignature)
                             {
-                                AppendErrorNode(ruleNode, "Invalid rule master record signature");
+                                AppendErrorNode(rulesNode, "Invalid rule master record signature");
                             }
 
                             //Give any error back
@@ -237,10 +236,10 @@ namespace appupdatercore.applicationworkers
                             //Execute each rule.
                             foreach (var rule in record.Rules)
                             {
-                                XmlNode rulesNode = ruleNode.AppendChild(doc.CreateElement("rule"));
-                                rulesNode.Attributes.Append(doc.CreateAttribute("url")).Value = rule.Url;
-                                rulesNode.Attributes.Append(doc.CreateAttribute("className")).Value = rule.ClassName;
-                                rulesNode.Attributes.Append(doc.CreateAttribute("dllName")).Value = rule.DllName;
+                                XmlNode ruleNode = rulesNode.AppendChild(doc.CreateElement("rule"));
+                                ruleNode.Attributes.Append(doc.CreateAttribute("url")).Value = rule.Url;
+                                ruleNode.Attributes.Append(doc.CreateAttribute("className")).Value = rule.ClassName;
+                                ruleNode.Attributes.Append(doc.CreateAttribute("dllName")).Value = rule.DllName;
 
                                 // When rule execution is off, the rules are still listed but never
                                 // run, so they cannot fail this stage.
@@ -251,15 +250,15 @@ namespace appupdatercore.applicationworkers
                                     {
                                         if (ruleResult.ExitCode == PcdExitCode.InvalidRuleRecordSignature)
                                         {
-                                            AppendErrorNode(rulesNode, "Invalid signature");
+                                            AppendErrorNode(ruleNode, "Invalid signature");
                                         }
                                         else if (ruleResult.ExitCode == PcdExitCode.RuleSigningConflict)
                                         {
-                                            AppendErrorNode(rulesNode, "Signing conflict");
+                                            AppendErrorNode(ruleNode, "Signing conflict");
                                         }
                                         else if (ruleResult.ExitCode == PcdExitCode.RuleExecutionFailure)
                                         {
-                                            AppendErrorNode(rulesNode, "Execution error");
+                                            AppendErrorNode(ruleNode, "Execution error");
                                         }
                                         e.Result = ruleResult;
                                         success = false;
@@ -325,27 +324,27 @@ namespace appupdatercore.applicationworkers
         private XmlNode LoadBuildsFromMaster(DoWorkEventArgs e)
         {
             string masterXml;
-            CommandLineOption overrideBuildUpdateUrlOption = ApplicationController.Instance.CommandLineManager.GetGivenOptionFromString("masterurl");
-            string masterXmlUrl = overrideBuildUpdateUrlOption == null ? null : overrideBuildUpdateUrlOption.Argument;
+            CommandLineOption overrideMasterUrlOption = ApplicationController.Instance.CommandLineManager.GetGivenOptionFromString("masterurl");
+            string masterXmlUrl = overrideMasterUrlOption == null ? null : overrideMasterUrlOption.Argument;
             // masterXmlUrl is passed by ref because the download may fill in the URL it actually
             // used, and that URL is what gets reported.
             ApplicationWorkerResult result = BuildUpdateManager.DownloadMasterRecordXml(out masterXml, ref masterXmlUrl);
 
-            XmlNode mlNode = root.AppendChild(doc.CreateElement("masterRecord"));
-            mlNode.Attributes.Append(doc.CreateAttribute("url")).Value = masterXmlUrl;
+            XmlNode masterRecordNode = root.AppendChild(doc.CreateElement("masterRecord"));
+            masterRecordNode.Attributes.Append(doc.CreateAttribute("url")).Value = masterXmlUrl;
 
             if (result != null)
             {
-                AppendErrorNode(mlNode, result.ExitCode == PcdExitCode.InvalidMasterSignature ? "Invalid Signature" : "Invalid Format");
+                AppendErrorNode(masterRecordNode, result.ExitCode == PcdExitCode.InvalidMasterSignature ? "Invalid Signature" : "Invalid Format");
                 e.Result = result;
                 return null;
             }
 
-            XmlNode buildsNode = mlNode.AppendChild(doc.CreateElement("updatePaths"));
+            XmlNode buildsNode = masterRecordNode.AppendChild(doc.CreateElement("updatePaths"));
 
-            List<string> registrations = BuildUpdateManager.GetBuildIdsInXml(masterXml);
+            List<string> buildIds = BuildUpdateManager.GetBuildIdsInXml(masterXml);
             // An empty master record is a failure, because there would be nothing left to check.
-            if (registrations.Count == 0)
+            if (buildIds.Count == 0)
             {
                 AppendErrorNode(buildsNode, "There are no builds in the master xml.");
                 e.Result = new ApplicationWorkerResult(PcdExitCode.UpdateNotFound);
@@ -353,9 +352,9 @@ namespace appupdatercore.applicationworkers
             }
 
             List<BuildIdentifier> builds = new List<BuildIdentifier>();
-            foreach (string regKey in registrations)
+            foreach (string buildId in buildIds)
             {
-                builds.Add(BuildIdentifier.CreateFromBuildID(regKey, "", Application.StartupPath));
+                builds.Add(BuildIdentifier.CreateFromBuildID(buildId, "", Application.StartupPath));
             }
             ApplicationController.Instance.ExecutionRequest.SetBuilds(builds);
 
@@ -436,8 +435,8 @@ namespace appupdatercore.applicationworkers
 
         private static void AppendErrorNode(XmlNode node, string message)
         {
-            XmlNode eNode = node.AppendChild(node.OwnerDocument.CreateElement("error"));
-            eNode.Attributes.Append(node.OwnerDocument.CreateAttribute("message")).Value = message;
+            XmlNode errorNode = node.AppendChild(node.OwnerDocument.CreateElement("error"));
+            errorNode.Attributes.Append(node.OwnerDocument.CreateAttribute("message")).Value = message;
         }
     }
 }
