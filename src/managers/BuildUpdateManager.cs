@@ -25,8 +25,7 @@ namespace appupdatercore.managers
         public static string GetRootDownloadFolder()
         {
             // Ends with a backslash, so callers append a file name straight on.
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MelvaTo\\Update\\Binaries\\";
-            return path;
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MelvaTo\\Update\\Binaries\\";
         }
 
         public static ApplicationWorkerResult DownloadAndAttachBuildUpdateUrls()
@@ -343,7 +342,7 @@ namespace appupdatercore.managers
                 Logger.Instance.Info("Archiving paths: " + file.FullName + " to " + path + file.Name);
                 // File.Copy does not overwrite, so an archive with the same name already present
                 // makes this fail and log.
-                System.IO.File.Copy(file.FullName, path + file.Name);
+                File.Copy(file.FullName, path + file.Name);
             }
             catch (Exception e)
             {
@@ -360,7 +359,7 @@ namespace appupdatercore.managers
         {
             bool isSuccess = true;
 
-            Logger.Instance.Debug(String.Format("LaunchInstallation build({0}), waitForExit({1}), sleep({2})", build.ID, waitForExit.ToString(), sleep));
+            Logger.Instance.Debug(String.Format("LaunchInstallation build({0}), waitForExit({1}), sleep({2})", build.ID, waitForExit, sleep));
             FileInfo file = new FileInfo(GetRootDownloadFolder() + build.UpdateRecord.PatchFilename);
 
             System.Diagnostics.Process process = null;
@@ -437,7 +436,7 @@ namespace appupdatercore.managers
                     }
                     if(ApplicationController.Instance.CommandLineManager.HasGivenOption("noautolaunch"))
                     {
-                        if(!(psi.Arguments == ""))
+                        if(psi.Arguments != "")
                         {
                             psi.Arguments += " ";
                         }
@@ -456,7 +455,7 @@ namespace appupdatercore.managers
                             string model = smbios.T1_Product();
                             if (ContainsIgnoreCase(model, "optiplex") || ContainsIgnoreCase(model, "latitude") || ContainsIgnoreCase(model, "precision"))
                             {
-                                if (!(psi.Arguments == ""))
+                                if (psi.Arguments != "")
                                 {
                                     psi.Arguments += " ";
                                 }
@@ -467,7 +466,7 @@ namespace appupdatercore.managers
 
                     if(ApplicationController.Instance.CommandLineManager.HasGivenOption("silent"))
                     {
-                        if(!(psi.Arguments == ""))
+                        if(psi.Arguments != "")
                         {
                             psi.Arguments += " ";
                         }
@@ -479,7 +478,7 @@ namespace appupdatercore.managers
                         // A parentid that is not an integer is silently left out.
                         if (int.TryParse(ApplicationController.Instance.CommandLineManager.GetGivenOptionFromString("parentid").Argument, out parentId))
                         {
-                            if(!(psi.Arguments == ""))
+                            if(psi.Arguments != "")
                             {
                                 psi.Arguments += " ";
                             }

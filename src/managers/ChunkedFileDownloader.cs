@@ -323,7 +323,7 @@ namespace appupdatercore.managers
             {
                 // make an appropriately sized data array
                 byte[] finalRead = new byte[read];
-                System.Array.Copy(buffer, finalRead, read);
+                Array.Copy(buffer, finalRead, read);
                 buffer = finalRead;
             }
 
