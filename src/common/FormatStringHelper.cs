@@ -51,12 +51,12 @@ namespace appupdatercore.common
         /// Divides by 1,000,000 and shows one decimal place. For example, 2,500,000 gives "2.5 "
         /// followed by the mb text.
         /// </summary>
-        public static string FormatKBorMB(long p)
+        public static string FormatKBorMB(long bytes)
         {
             string kb = P5PManager.Instance.Value("kb");
             string mb = P5PManager.Instance.Value("mb");
 
-            double fSize = Convert.ToDouble(p) / (1000 * 1000);
+            double fSize = Convert.ToDouble(bytes) / (1000 * 1000);
             string returnValue = String.Format("{0:F1} ", fSize);
             
             if (fSize > 0)
